@@ -17,7 +17,7 @@ namespace WelroLix
     {
         public static string GetStreamID(string StreamName)
         {
-            string url = string.Format("https://api.twitch.tv/helix/users?login={0}", StreamName);
+            string url = string.Format("{0}/helix/users?login={1}", Globals.TwitchAPIURL, StreamName);
 
             string json = getJsonStringFromTwitch(url);
 
@@ -131,7 +131,7 @@ namespace WelroLix
         {
             // Queries follows from the streamer to DevTeam, so both IDs must already be set in
             // Globals.
-            string url = string.Format("https://api.twitch.tv/helix/users/follows?from_id={0}&to_id={1}", Globals.StreamerID, Globals.DevTeam);
+            string url = string.Format("{0}/helix/users/follows?from_id={1}&to_id={2}", Globals.TwitchAPIURL, Globals.StreamerID, Globals.DevTeam);
             string json = getJsonStringFromTwitch(url);
             dynamic results = JsonConvert.DeserializeObject(json);
             try
@@ -155,7 +155,7 @@ namespace WelroLix
 
         public static bool isSubscribed()
         {
-            string url = string.Format("https://api.twitch.tv/kraken/users/{0}/subscriptions/{1}", Globals.StreamerID, Globals.DevTeam);
+            string url = string.Format("{0}/kraken/users/{1}/subscriptions/{2}", Globals.TwitchAPIURL, Globals.StreamerID, Globals.DevTeam);
             HttpWebRequest webrequest = (HttpWebRequest)WebRequest.Create(url);
             try
             {
@@ -198,7 +198,7 @@ namespace WelroLix
 
         public static bool ValidateOAuth(string OAuth)
         {
-            string url = "https://id.twitch.tv/oauth2/validate";
+            string url = string.Format("{0}/oauth2/validate", Globals.TwitchIDURL);
             HttpWebRequest webrequest = (HttpWebRequest)WebRequest.Create(url);
             try
             {
@@ -252,7 +252,7 @@ namespace WelroLix
 
         public static bool IsStreamLive(string StreamID)
         {
-            string url = string.Format("https://api.twitch.tv/helix/streams?user_id={0}", StreamID);
+            string url = string.Format("{0}/helix/streams?user_id={1}", Globals.TwitchAPIURL, StreamID);
             HttpWebRequest webrequest = (HttpWebRequest)WebRequest.Create(url);
             try
             {
@@ -305,7 +305,7 @@ namespace WelroLix
             {
                 // first=100 limits the reply to one page of at most 100 streams; no further pages
                 // are requested.
-                string url = "https://api.twitch.tv/helix/streams?first=100";
+                string url = string.Format("{0}/helix/streams?first=100", Globals.TwitchAPIURL);
                 // Adds one user_id parameter per host channel row, so only those channels are
                 // asked about. With no rows, the query carries no user_id filter.
                 for (int i = 0; i < Globals.dtHostChannels.Rows.Count; i++)
