@@ -84,7 +84,7 @@ namespace WelroLix.Stubs
                 if (known == null)
                     return Error(401, "invalid access token", out body);
                 body = new JObject(new JProperty("client_id", known["client_id"]),
-                    new JProperty("login", Users().First(u => (string)u["id"] == (string)known["user_id"])["login"]),
+                    new JProperty("login", Login((string)known["user_id"])),
                     new JProperty("user_id", known["user_id"]), new JProperty("scopes", known["scopes"]));
                 return 200;
             }
@@ -96,7 +96,7 @@ namespace WelroLix.Stubs
             if (path == "/helix/users")
             {
                 string[] logins = query.GetValues("login") ?? new string[0];
-                body = Data(Users().Where(u => logins.Contains((string)u["login"])));
+                body = Data(data["users"].Where(u => logins.Contains((string)u["login"])));
             }
             else if (path == "/helix/users/follows")
             {
@@ -110,23 +110,22 @@ namespace WelroLix.Stubs
                 body = Data(data["live"].Select(id => (string)id).Where(id => ids == null || ids.Contains(id))
                     .Take(int.Parse(query["first"] ?? "20"))
                     .Select(id => new JObject(new JProperty("id", "9" + id), new JProperty("user_id", id),
-                        new JProperty("user_login", Users().First(u => (string)u["id"] == id)["login"]), new JProperty("type", "live"))));
+                        new JProperty("user_login", Login(id)), new JProperty("type", "live"))));
             }
-            else if (parts.Length == 6 && parts[1] == "kraken" && parts[2] == "users" && parts[4] == "subscriptions"
-                && subscriptions.Contains(parts[3] + "/" + parts[5]))
+            else if (parts.Length == 6 && parts[1] == "kraken" && parts[2] == "users" && parts[4] == "subscriptions")
             {
+                if (!subscriptions.Contains(parts[3] + "/" + parts[5]))
+                    return Error(404, parts[3] + " has no subscription to " + parts[5], out body);
                 body = new JObject(new JProperty("_id", parts[3] + "-" + parts[5]), new JProperty("channel", new JObject(new JProperty("_id", parts[5]))));
             }
-            else if (parts.Length == 6 && parts[1] == "kraken")
-                return Error(404, parts[3] + " has no subscription to " + parts[5], out body);
             else
                 return Error(404, "Not Found", out body);
             return 200;
         }
 
-        private IEnumerable<JToken> Users()
+        private JToken Login(string userId)
         {
-            return data["users"];
+            return data["users"].First(u => (string)u["id"] == userId)["login"];
         }
 
         private JToken Token(string auth, string scheme)
