@@ -21,11 +21,10 @@ namespace WelroLix
 
             string json = getJsonStringFromTwitch(url);
 
-            // Deserialization sits outside the try, so only a failure while reading data[0].id is
-            // logged and turned into an empty string.
-            dynamic results = JsonConvert.DeserializeObject(json);
             try
             {
+                // The web error marker fails to parse here, and is logged and turned into "" too.
+                dynamic results = JsonConvert.DeserializeObject(json);
                 // An unknown login gives an empty data array, so this index throws and the catch
                 // below returns "".
                 return results.data[0].id;
@@ -133,9 +132,9 @@ namespace WelroLix
             // Globals.
             string url = string.Format("{0}/helix/users/follows?from_id={1}&to_id={2}", Globals.TwitchAPIURL, Globals.StreamerID, Globals.DevTeam);
             string json = getJsonStringFromTwitch(url);
-            dynamic results = JsonConvert.DeserializeObject(json);
             try
             {
+                dynamic results = JsonConvert.DeserializeObject(json);
                 // Counts as following only when total matches "1". Zero or any other total falls
                 // through to false.
                 if (results.total == "1")
@@ -307,7 +306,10 @@ namespace WelroLix
                 // are requested.
                 string url = string.Format("{0}/helix/streams?first=100", Globals.TwitchAPIURL);
                 // Adds one user_id parameter per host channel row, so only those channels are
-                // asked about. With no rows, the query carries no user_id filter.
+                // asked about. With no rows, no request is sent, as a query with no user_id
+                // filter would give any live streams.
+                if (Globals.dtHostChannels.Rows.Count == 0)
+                    return "";
                 for (int i = 0; i < Globals.dtHostChannels.Rows.Count; i++)
                 {
                     String ChannelID = Globals.dtHostChannels.Rows[i]["id"].ToString();
