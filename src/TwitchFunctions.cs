@@ -222,9 +222,9 @@ namespace WelroLix
                     string results = reader.ReadToEnd();
                     dynamic result = JsonConvert.DeserializeObject(results);
                     List<string> Scopes = new List<string>();
-                    foreach (var temp in result.scopes)
+                    foreach (var scope in result.scopes)
                     {
-                        Scopes.Add(temp.ToString());
+                        Scopes.Add(scope.ToString());
                     }
 
                     // All four scopes are required; missing any one of them makes the token
