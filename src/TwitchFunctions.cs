@@ -335,10 +335,9 @@ namespace WelroLix
                         //Pass the Stream object to a new StreamReader object.  
                         StreamReader reader = new StreamReader(stream, Encoding.UTF8);
 
-                        string results = reader.ReadToEnd();
                         // Returns the raw JSON unparsed, so the caller reads the data array
                         // itself.
-                        return results;
+                        return reader.ReadToEnd();
                     }
                 }
                 catch (WebException ex)
